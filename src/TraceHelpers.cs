@@ -31,10 +31,9 @@ namespace Thinktecture.UIAnnotations
         /// </summary>
         /// <param name="source">The source.</param>
         /// <param name="id">The id.</param>
-        /// <param name="method">The method.</param>
         /// <param name="message">The message.</param>
         /// <param name="args">The args.</param>
-        public static void TraceWarning(TraceSource source, TraceId id, string method, string message, params object[] args)
+        public static void TraceWarning(TraceSource source, TraceId id, string message, params object[] args)
         {
             // Same text layout as TraceInformation, logged at Warning level.
             StringBuilder builder = new StringBuilder(id.ToString()).Append(": ").AppendFormat(message, args);

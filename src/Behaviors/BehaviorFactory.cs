@@ -38,7 +38,7 @@ namespace Thinktecture.UIAnnotations.Behaviors
         /// Muss Behavior implementieren!!!
         /// </summary>
         public static readonly DependencyProperty DetachBehaviorTypeNameProperty =
-            DependencyProperty.RegisterAttached("DetachBehaviorTypeName", typeof(string), typeof(TargetedTriggerActionFactory), new PropertyMetadata("", new PropertyChangedCallback(OnDetachBehaviorTypeNamePropertyChanged)));
+            DependencyProperty.RegisterAttached("DetachBehaviorTypeName", typeof(string), typeof(BehaviorFactory), new PropertyMetadata("", new PropertyChangedCallback(OnDetachBehaviorTypeNamePropertyChanged)));
 
         [AttachedPropertyBrowsableForType(typeof(Control))]
         public static string GetBehaviorTypeName(UIElement element)
