@@ -148,6 +148,8 @@ namespace Thinktecture.UIAnnotations
               && (!_onFocusOnly
                 || AdornedElement.IsKeyboardFocusWithin
                 || _adornerElement.IsKeyboardFocusWithin);
+            // Hidden, not Collapsed: a hidden child is still measured, so its template is applied
+            // by the time it loads.
             _adornerElement.Visibility = show ? Visibility.Visible : Visibility.Hidden;
         }
 
