@@ -126,8 +126,8 @@ namespace Thinktecture.UIAnnotations
     }
 
     /// <summary>
-    /// Created on first use and dropped again by DisposeCurrent once every adorner dictionary is
-    /// empty. The next access then builds a new instance.
+    /// Created on first use and dropped again by DisposeCurrent once every adorner dictionary and
+    /// the list of description controls are empty. The next access then builds a new instance.
     /// </summary>
     private static Annotations Current
     {
@@ -205,14 +205,14 @@ namespace Thinktecture.UIAnnotations
     }
 
     /// <summary>
-    /// Only the adorner dictionaries are counted. The list of description controls lives on the
-    /// instance and is dropped along with it.
+    /// The instance is kept while it tracks description controls, because their focus handlers
+    /// and the list that removes them live on it.
     /// </summary>
     private static void DisposeCurrent()
     {
       IDictionary[] dicts = GetAdornerDictionaries();
 
-      bool empty = true;
+      bool empty = _current == null || _current._showDescriptionControls.Count == 0;
       foreach (IDictionary dict in dicts)
       {
         if (dict.Keys.Count > 0)
@@ -439,10 +439,12 @@ namespace Thinktecture.UIAnnotations
         else
         {
           // GetAdornerLayer can only find a layer once the element sits under an AdornerDecorator
-          // in a loaded tree. Creation is therefore deferred to Loaded if needed.
+          // in a loaded tree. Creation is therefore deferred to Loaded if needed; the Loaded
+          // handler also recreates the adorner that an unload removed.
           if (element.IsLoaded)
           {
             Current.OnCueBannerLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnCueBannerLoaded));
           }
           else
           {
@@ -513,6 +515,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnIsRequiredLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnIsRequiredLoaded));
           }
           else
           {
@@ -607,6 +610,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnShowElementTrackerLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnShowElementTrackerLoaded));
           }
           else
           {
@@ -758,6 +762,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnEditorToolbarLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnEditorToolbarLoaded));
           }
           else
           {
@@ -788,7 +793,7 @@ namespace Thinktecture.UIAnnotations
       GenericAdorner carrier = new GenericAdorner(
         element,
         c,
-        true,
+        GetAttachEditorToolbar(element),
         AdornerVerticalAlignment.Top,
         AdornerHorizontalAlignment.Right,
         AdornerPlacement.VerticalOuterHorizontalInner,
@@ -903,6 +908,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnAttachSmartTagLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnAttachSmartTagLoaded));
           }
           else
           {
@@ -926,6 +932,7 @@ namespace Thinktecture.UIAnnotations
       // The menu is read at creation. Later SmartTagMenu changes are passed to the existing
       // adorner by OnSmartTagMenuChanged.
       SmartTagAdorner carrier = new SmartTagAdorner(element, t, menu);
+      carrier.Show = GetAttachSmartTag(element);
       carrier.AddFocusHandler();
 
       AdornerLayer layer = AdornerLayer.GetAdornerLayer(element);
@@ -1050,8 +1057,12 @@ namespace Thinktecture.UIAnnotations
       }
       else
       {
-        // Turning the menu off clears ContextMenu on the element the property is set on.
-        element.SetValue(FrameworkElement.ContextMenuProperty, null);
+        // Turning the menu off clears ContextMenu on the text box that got it.
+        TextBox textBox = GetTextBox(element);
+        if (textBox != null)
+        {
+          textBox.SetValue(FrameworkElement.ContextMenuProperty, null);
+        }
       }
     }
 
@@ -1091,6 +1102,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnHighlightOnFocusLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnHighlightOnFocusLoaded));
           }
           else
           {
@@ -1119,7 +1131,7 @@ namespace Thinktecture.UIAnnotations
       GenericAdorner carrier = new GenericAdorner(
         element,
         c,
-        true,
+        GetHighlightOnFocus(element),
         AdornerVerticalAlignment.Center,
         AdornerHorizontalAlignment.Left,
         AdornerPlacement.VerticalInnerHorizontalInner,
@@ -1172,6 +1184,7 @@ namespace Thinktecture.UIAnnotations
             if (control.IsLoaded)
             {
               Current.OnShowDescriptionWindowLoaded(d, new RoutedEventArgs());
+              control.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnShowDescriptionWindowLoaded));
             }
             else
             {
@@ -1257,8 +1270,8 @@ namespace Thinktecture.UIAnnotations
             _showDescriptionControls.Add(new WeakReference(actual));
             actual.AddHandler(FrameworkElement.GotFocusEvent, new RoutedEventHandler(Current.OnShowDescriptionGotFocus));
             actual.AddHandler(FrameworkElement.LostFocusEvent, new RoutedEventHandler(Current.OnShowDescriptionLostFocus));
-            // When a hooked control unloads, its focus handlers are removed and the shared
-            // instance may be released.
+            // When a hooked control unloads, its focus handlers are removed; the shared instance
+            // stays while this list tracks controls.
             actual.AddHandler(FrameworkElement.UnloadedEvent, new RoutedEventHandler(Current.OnShowDescriptionControlsUnloaded));
           }
 
@@ -1326,8 +1339,9 @@ namespace Thinktecture.UIAnnotations
           {
             BindingExpression expression = BindingOperations.GetBindingExpression(element, dependencyProperty);
             // DataItem is the object the binding resolves against. GetRealBindingSource derives
-            // the object and property name that the attribute is read from.
-            object source = expression.DataItem;
+            // the object and property name that the attribute is read from. A MultiBinding or
+            // PriorityBinding has no BindingExpression and is skipped.
+            object source = expression != null ? expression.DataItem : null;
             if (source != null)
             {
               string propertyName;
@@ -1381,6 +1395,7 @@ namespace Thinktecture.UIAnnotations
           if (element.IsLoaded)
           {
             Current.OnShowEditTrackerLoaded(element, new RoutedEventArgs());
+            element.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(Current.OnShowEditTrackerLoaded));
           }
           else
           {
@@ -1548,7 +1563,7 @@ namespace Thinktecture.UIAnnotations
           if (BindingOperations.IsDataBound(element, dependencyProperty))
           {
             BindingExpression expression = BindingOperations.GetBindingExpression(element, dependencyProperty);
-            object source = expression.DataItem;
+            object source = expression != null ? expression.DataItem : null;
             if (source != null
               && expression != null
               && expression.ParentBinding != null

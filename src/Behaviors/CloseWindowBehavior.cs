@@ -28,10 +28,12 @@ namespace Thinktecture.UIAnnotations.Behaviors
                     bool? result = this.DialogResult;
                     // Setting Window.DialogResult closes the window but throws when it was not
                     // shown as a dialog; that exception is swallowed and Close is used instead.
+                    // A null result leaves the dialog's DialogResult unchanged, which does not
+                    // close it, so Close is used then too.
                     try
                     {
                         dialogResultProperty.SetValue(rootElement, result, new object[] { });
-                        setterExecuted = true;
+                        setterExecuted = result != null;
                     }
                     catch
                     {
