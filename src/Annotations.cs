@@ -71,7 +71,7 @@ namespace Thinktecture.UIAnnotations
     public static readonly DependencyProperty SmartTagMenuProperty =
       DependencyProperty.RegisterAttached("SmartTagMenu", typeof(ContextMenu), typeof(Annotations),
                                           new PropertyMetadata(
-                                            (ContextMenu)null,
+                                            null,
                                             OnSmartTagMenuChanged));
     public static readonly DependencyProperty AttachEditContextMenuProperty =
       DependencyProperty.RegisterAttached("AttachEditContextMenu", typeof(bool), typeof(Annotations),
@@ -96,7 +96,7 @@ namespace Thinktecture.UIAnnotations
     public static readonly DependencyProperty DescriptionDisplayControlProperty =
       DependencyProperty.RegisterAttached("DescriptionDisplayControl", typeof(FrameworkElement), typeof(Annotations),
                                           new PropertyMetadata(
-                                            (FrameworkElement)null,
+                                            null,
                                             OnDescriptionDisplayControlChanged));
     public static readonly DependencyProperty DescriptionDefaultTextProperty =
       DependencyProperty.RegisterAttached("DescriptionDefaultText", typeof(string), typeof(Annotations),
@@ -357,12 +357,7 @@ namespace Thinktecture.UIAnnotations
         dict.Remove(key);
       }
 
-      if (correctAdorner != null)
-      {
-        return correctAdorner;
-      }
-
-      return null;
+      return correctAdorner;
     }
 
     #endregion
@@ -464,7 +459,7 @@ namespace Thinktecture.UIAnnotations
       UIElement element = sender as UIElement;
       string value = (string)element.GetValue(CueBannerProperty);
 
-      CueBannerAdorner carrier = new CueBannerAdorner(element, (string)value);
+      CueBannerAdorner carrier = new CueBannerAdorner(element, value);
       AdornerLayer layer = AdornerLayer.GetAdornerLayer(element);
       layer.Add(carrier);
       _cueBannerAdorners.Add(new WeakReference(element), carrier);
@@ -585,7 +580,7 @@ namespace Thinktecture.UIAnnotations
 
     #endregion
 
-    #region shot tracker
+    #region show tracker
 
     private static void OnShowElementTrackerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
@@ -648,7 +643,7 @@ namespace Thinktecture.UIAnnotations
 
     #endregion
 
-    #region shot tracker image alignment
+    #region show tracker image alignment
 
     private static void OnTrackerImageAlignmentChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
@@ -662,7 +657,6 @@ namespace Thinktecture.UIAnnotations
       // alignment only when it is created.
       ElementTrackerAdorner adorner = GetAdorner(d, _elementTrackerAdorners) as ElementTrackerAdorner;
       if (adorner != null
-        && adorner != null
         && e.NewValue != null)
       {
         ExtensionImageAlignment value = (ExtensionImageAlignment)e.NewValue;
@@ -701,10 +695,10 @@ namespace Thinktecture.UIAnnotations
         // Resource keys used across this class (ErrorTemplate, EditorToolbarTemplate,
         // SmartTagTemplate, EditContextMenu, HighlightOnFocusTemplates) must exist in
         // Templates.xaml inside this assembly.
-        Uri _dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
-        ResourceDictionary _templates = Application.LoadComponent(_dictionaryUri) as ResourceDictionary;
+        Uri dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
+        ResourceDictionary templates = Application.LoadComponent(dictionaryUri) as ResourceDictionary;
 
-        object temp = _templates["ErrorTemplate"];
+        object temp = templates["ErrorTemplate"];
         // If the key holds no ControlTemplate, the element's existing error template stays
         // unchanged.
         if (temp != null
@@ -777,11 +771,11 @@ namespace Thinktecture.UIAnnotations
 
       UIElement element = sender as UIElement;
 
-      Uri _dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
-      ResourceDictionary _templates = Application.LoadComponent(_dictionaryUri) as ResourceDictionary;
+      Uri dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
+      ResourceDictionary templates = Application.LoadComponent(dictionaryUri) as ResourceDictionary;
 
       // The toolbar is a bare Control whose whole look and its named parts come from the template.
-      ControlTemplate t = _templates["EditorToolbarTemplate"] as ControlTemplate;
+      ControlTemplate t = templates["EditorToolbarTemplate"] as ControlTemplate;
       Control c = new Control();
       c.Template = t;
       // The template's named parts exist only once the control has loaded, so wiring them up waits
@@ -923,10 +917,10 @@ namespace Thinktecture.UIAnnotations
 
       UIElement element = sender as UIElement;
 
-      Uri _dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
-      ResourceDictionary _templates = Application.LoadComponent(_dictionaryUri) as ResourceDictionary;
+      Uri dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
+      ResourceDictionary templates = Application.LoadComponent(dictionaryUri) as ResourceDictionary;
 
-      ControlTemplate t = _templates["SmartTagTemplate"] as ControlTemplate;
+      ControlTemplate t = templates["SmartTagTemplate"] as ControlTemplate;
 
       ContextMenu menu = GetSmartTagMenu(element);
       // The menu is read at creation. Later SmartTagMenu changes are passed to the existing
@@ -1028,10 +1022,10 @@ namespace Thinktecture.UIAnnotations
       {
         // Each load builds fresh objects from Templates.xaml, so every element gets its own menu
         // instance and its own Click subscription.
-        Uri _dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
-        ResourceDictionary _templates = Application.LoadComponent(_dictionaryUri) as ResourceDictionary;
+        Uri dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
+        ResourceDictionary templates = Application.LoadComponent(dictionaryUri) as ResourceDictionary;
 
-        ContextMenu cm = _templates["EditContextMenu"] as ContextMenu;
+        ContextMenu cm = templates["EditContextMenu"] as ContextMenu;
 
         // Only the first item named PART_DeleteItem gets the clear-text handler.
         foreach (object item in cm.Items)
@@ -1117,12 +1111,12 @@ namespace Thinktecture.UIAnnotations
 
       UIElement element = sender as UIElement;
 
-      Uri _dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
-      ResourceDictionary _templates = Application.LoadComponent(_dictionaryUri) as ResourceDictionary;
+      Uri dictionaryUri = new Uri("/Thinktecture.UIAnnotations;component/Templates.xaml", UriKind.Relative);
+      ResourceDictionary templates = Application.LoadComponent(dictionaryUri) as ResourceDictionary;
 
       // The highlight starts at the element's rendered size; layout has already run when Loaded
       // fires.
-      ControlTemplate t = _templates["HighlightOnFocusTemplates"] as ControlTemplate;
+      ControlTemplate t = templates["HighlightOnFocusTemplates"] as ControlTemplate;
       Control c = new Control();
       c.Template = t;
       c.Height = element.RenderSize.Height;
@@ -1330,11 +1324,11 @@ namespace Thinktecture.UIAnnotations
       // Public static DependencyProperty fields, including inherited ones via FlattenHierarchy,
       // enumerate the properties the control may be bound on.
       FieldInfo[] infos = element.GetType().GetFields(BindingFlags.FlattenHierarchy | BindingFlags.Static | BindingFlags.Public | BindingFlags.GetProperty);
-      foreach (FieldInfo propertyInfo in infos)
+      foreach (FieldInfo fieldInfo in infos)
       {
-        if (propertyInfo.FieldType == typeof(DependencyProperty))
+        if (fieldInfo.FieldType == typeof(DependencyProperty))
         {
-          DependencyProperty dependencyProperty = (DependencyProperty)propertyInfo.GetValue(null);
+          DependencyProperty dependencyProperty = (DependencyProperty)fieldInfo.GetValue(null);
           if (BindingOperations.IsDataBound(element, dependencyProperty))
           {
             BindingExpression expression = BindingOperations.GetBindingExpression(element, dependencyProperty);
@@ -1555,11 +1549,11 @@ namespace Thinktecture.UIAnnotations
       // As in ShowDescription, each bound public static DependencyProperty is handled separately,
       // so a control bound on several properties is annotated once per binding.
       FieldInfo[] infos = element.GetType().GetFields(BindingFlags.FlattenHierarchy | BindingFlags.Static | BindingFlags.Public | BindingFlags.GetProperty);
-      foreach (FieldInfo propertyInfo in infos)
+      foreach (FieldInfo fieldInfo in infos)
       {
-        if (propertyInfo.FieldType == typeof(DependencyProperty))
+        if (fieldInfo.FieldType == typeof(DependencyProperty))
         {
-          DependencyProperty dependencyProperty = (DependencyProperty)propertyInfo.GetValue(null);
+          DependencyProperty dependencyProperty = (DependencyProperty)fieldInfo.GetValue(null);
           if (BindingOperations.IsDataBound(element, dependencyProperty))
           {
             BindingExpression expression = BindingOperations.GetBindingExpression(element, dependencyProperty);
@@ -1573,7 +1567,7 @@ namespace Thinktecture.UIAnnotations
               string propertyName;
               source = BindingHelpers.GetRealBindingSource(expression, source, out propertyName);
 
-              #region EdiatbleAttribute - AllowEdit
+              #region EditableAttribute - AllowEdit
 
               bool? isEditable = AnnotationReader.GetAttributeValue<EditableAttribute, bool?>(source.GetType(), propertyName, "AllowEdit");
               if (isEditable.HasValue
@@ -1588,8 +1582,8 @@ namespace Thinktecture.UIAnnotations
 
               #region RequiredAttribute
 
-              bool hasRequiredAttrubute = AnnotationReader.GetAttributeExists<RequiredAttribute>(source.GetType(), propertyName);
-              if (hasRequiredAttrubute)
+              bool hasRequiredAttribute = AnnotationReader.GetAttributeExists<RequiredAttribute>(source.GetType(), propertyName);
+              if (hasRequiredAttribute)
               {
                 TraceHelpers.TraceInformation(_traceSource, TraceId.Annotations_ApplyDataAnnotation, "RequiredAttribute -> IsRequired for \"{0}\"", TraceHelpers.GetElementName(element));
                 // Setting IsRequired goes through OnIsRequiredChanged, which creates or updates
