@@ -43,17 +43,17 @@ namespace Thinktecture.UIAnnotations
 
         protected override void OnRender(DrawingContext drawingContext)
         {
-            Rect fr;
+            Rect arrowRect;
             if (Alignment == ExtensionImageAlignment.Right)
             {
                 // Placed 3 px past the right edge and centered vertically; for a height of 24 the
                 // arrow's top is at (24 - 18) / 2 = 3. The left variant sits 20 px before the left
                 // edge.
-                fr = new Rect(new Point(AdornedElement.RenderSize.Width + 3, (AdornedElement.RenderSize.Height - 18) / 2), new Size(18, 18));
+                arrowRect = new Rect(new Point(AdornedElement.RenderSize.Width + 3, (AdornedElement.RenderSize.Height - 18) / 2), new Size(18, 18));
             }
             else
             {
-                fr = new Rect(new Point(-20, (AdornedElement.RenderSize.Height - 17) / 2), new Size(18, 18));
+                arrowRect = new Rect(new Point(-20, (AdornedElement.RenderSize.Height - 17) / 2), new Size(18, 18));
             }
 
             if (_showTracker)
@@ -81,18 +81,18 @@ namespace Thinktecture.UIAnnotations
 
                 if (_focus)
                 {
-                    var toolTipImage = new BitmapImage();
-                    toolTipImage.BeginInit();
+                    var arrowImage = new BitmapImage();
+                    arrowImage.BeginInit();
                     Uri imageUri = new Uri("pack://application:,,,/Thinktecture.UIAnnotations;component/Images/ArrowBack.png");
                     // Right alignment uses ArrowFore, every other value ArrowBack.
                     if (_alignment == ExtensionImageAlignment.Right)
                     {
                         imageUri = new Uri("pack://application:,,,/Thinktecture.UIAnnotations;component/Images/ArrowFore.png");
                     }
-                    toolTipImage.UriSource = imageUri;
-                    toolTipImage.EndInit();
+                    arrowImage.UriSource = imageUri;
+                    arrowImage.EndInit();
 
-                    drawingContext.DrawImage(toolTipImage, fr);
+                    drawingContext.DrawImage(arrowImage, arrowRect);
                 }
             }
         }
