@@ -17,8 +17,6 @@ namespace Thinktecture.UIAnnotations.Behaviors
         {
             base.OnAttached();
 
-            var associatedElement = this.AssociatedObject;
-
             // The target is read once on attach; later target changes are not applied and IsCancel
             // is not reset on detach.
             if (TargetObject != null && (TargetObject is Button))
