@@ -29,9 +29,9 @@ namespace Thinktecture.UIAnnotations.Behaviors
             IndicatorTemplateProperty = DependencyProperty.Register("IndicatorTemplate", typeof(ControlTemplate), typeof(BusyIndicator),
                                                          new PropertyMetadata(null, OnIndicatorTemplatePropertyChanged));
 				
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(BusyIndicator), new FrameworkPropertyMetadata(typeof(BusyIndicator)));
             // If developer doesn't specify otherwise, set the default framerate for all animations
             // in the control to 35 FPS instead of using the default WPF framerate of 60 FPS.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(BusyIndicator), new FrameworkPropertyMetadata(typeof(BusyIndicator)));
             // The override is registered on Timeline itself, so after this runs the 35 default
             // applies to every timeline in the process that sets no DesiredFrameRate, not only to
             // this control's.
